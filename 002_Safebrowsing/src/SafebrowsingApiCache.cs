@@ -1,0 +1,107 @@
+using System;
+using System.Data.SQLite;
+using Safebrowsing.Commons.Collections;
+
+namespace Safebrowsing
+{
+	/// <summary>
+	/// Thread-safe bounded cache of lookup results keyed by host and host key; every access takes
+	/// m_SyncRoot because the underlying Cache is shared across callers.
+	/// </summary>
+	internal class SafebrowsingApiCache
+	{
+		private struct CacheKey : IComparable<CacheKey>
+		{
+			private readonly string m_Host;
+			private readonly int m_HostKey;
+
+			public CacheKey(string host, int hostKey)
+			{
+				m_Host = host;
+				m_HostKey = hostKey;
+			}
+
+			private int HostKey
+			{
+				get { return m_HostKey;}
+			}
+
+			private string Host
+			{
+				get { return m_Host; }
+			}
+
+			#region IComparable<CacheKey> Members
+
+			/// <summary>
+			/// Ordering uses only the host key, while equality also compares the host, so two keys
+			/// can compare as 0 yet be unequal.
+			/// </summary>
+			public int CompareTo(CacheKey other)
+			{
+				return HostKey.CompareTo(other.HostKey);
+			}
+
+			#endregion
+
+			#region Object overrides
+
+			public override bool Equals(object obj)
+			{
+				if (ReferenceEquals(null, obj))
+					return false;
+				return obj is CacheKey && Equals((CacheKey)obj);
+			}
+
+			private bool Equals(CacheKey other)
+			{
+				return HostKey == other.HostKey && String.Equals(Host, other.Host);
+			}
+
+			public override int GetHashCode()
+			{
+				unchecked
+				{
+					// Wraps on overflow inside unchecked; a null host contributes 0.
+					return (HostKey * 397) ^ (Host != null ? Host.GetHashCode() : 0);
+				}
+			}
+
+			#endregion
+		}
+
+		public const int EMPTY_LIST_ID = -1;
+		private const int CACHE_LENGTH = 500;
+
+		/// <summary>
+		/// Returns null when the key is absent, so callers cannot tell a miss from a stored null
+		/// value.
+		/// </summary>
+		public int? GetItem(string host, int hostKey)
+		{
+			lock (m_SyncRoot)
+			{
+				return m_ApiCache.TryGetValue(new CacheKey(host, hostKey));
+			}
+		}
+
+		public void AddItem(string host, int hostKey, int listId)
+		{
+			lock (m_SyncRoot)
+			{
+				m_ApiCache.Add(new CacheKey(host, hostKey), listId);
+			}
+		}
+
+		public void Clear()
+		{
+			lock (m_SyncRoot)
+			{
+				m_ApiCache.Clear();
+			}
+		}
+
+		private readonly Cache<CacheKey, int?> m_ApiCache = new Cache<CacheKey, int?> {MaxItems = CACHE_LENGTH};
+		private readonly object m_SyncRoot = new object();
+	}
+}
