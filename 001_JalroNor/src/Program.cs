@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
+using Safebrowsing;
 using Sollenix.Commons.Lang;
 using Sollenix.Commons.Windows;
 using Sollenix.Service;

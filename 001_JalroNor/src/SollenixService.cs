@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
+using Safebrowsing;
 using System.Threading;
 using Sollenix.Commons.Lang;
 using Sollenix.Service;

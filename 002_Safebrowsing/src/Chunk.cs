@@ -4,12 +4,6 @@ using System.IO;
 
 namespace Safebrowsing
 {
-    public enum ChunkType
-    {
-        Add,
-        Sub
-    }
-
     /// <summary>
     /// Parses one binary chunk body into per-host entries. Add and sub chunks share a layout only
     /// up to the prefix count.

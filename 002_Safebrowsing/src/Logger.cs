@@ -28,6 +28,11 @@ namespace Safebrowsing
             }
         }
 
+        /// <summary>
+        /// Event log source that Fatal writes to; null or empty leaves the event log alone.
+        /// </summary>
+        public static string EventLogSourceName { get; set; }
+
         public static void AddFileListener(string fileName)
         {
             Trace.Listeners.Add(new TextWriterTraceListener(fileName));
@@ -60,6 +65,24 @@ namespace Safebrowsing
                 // Errors are flushed at once so they reach listeners even if the process ends soon
                 // after.
                 Flush();
+            }
+        }
+
+        /// <summary>
+        /// Logs and flushes like Error, and also writes the message as an error entry to the
+        /// Windows event log under EventLogSourceName when that is set.
+        /// </summary>
+        public static void Fatal(String message, params object[] args)
+        {
+            string text = string.Format(message, args);
+            if (TRACE_SWITCH.TraceError)
+            {
+                TraceLine(TraceLevel.Error, text);
+                Flush();
+            }
+            if (!string.IsNullOrEmpty(EventLogSourceName))
+            {
+                EventLog.WriteEntry(EventLogSourceName, text, EventLogEntryType.Error);
             }
         }
 

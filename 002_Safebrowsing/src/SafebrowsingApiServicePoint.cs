@@ -14,13 +14,19 @@ namespace Safebrowsing
 		public Uri HashRequestUri { get; private set; }
 
 		/// <summary>
+		/// Base address of the default service point, ending in "/"; both request addresses are
+		/// built on it.
+		/// </summary>
+		public static string DefaultBaseAddress { get; set; } = "https://safebrowsing.clients.google.com/safebrowsing/";
+
+		/// <summary>
 		/// Both addresses share the same key, application version and protocol version 2.2; the
 		/// values are inserted into the query string without escaping.
 		/// </summary>
 		public static SafebrowsingApiServicePoint CreateDefaultServicePoint(string apiKey, string applicationVersion)
 		{
-			return new SafebrowsingApiServicePoint(new Uri($"https://safebrowsing.clients.google.com/safebrowsing/downloads?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"),
-				new Uri($"https://safebrowsing.clients.google.com/safebrowsing/gethash?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"));
+			return new SafebrowsingApiServicePoint(new Uri($"{DefaultBaseAddress}downloads?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"),
+				new Uri($"{DefaultBaseAddress}gethash?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"));
 		}
 
 		#region Object overrides
