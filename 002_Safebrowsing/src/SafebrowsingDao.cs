@@ -159,7 +159,7 @@ namespace Safebrowsing {
                                 string sSchemaVersion = oReader.GetString(0);
                                 DateTime dLastReindexTime = oReader.GetDateTime(1);
                                 DateTime dLastVacuumTime = oReader.GetDateTime(2);
-                                return new DatabaseStatus(sSchemaVersion, dLastReindexTime, dLastVacuumTime);
+                                return new DatabaseStatus(sSchemaVersion, dLastVacuumTime, dLastReindexTime);
                             }
                             else {
                                 // An empty status table makes both maintenance and the version
@@ -388,7 +388,7 @@ namespace Safebrowsing {
                                 // is unknown to SafebrowsingList, or whose list is not among the
                                 // requested ones, are dropped here.
                                 if (oList != null && lists.Contains(oList)) {
-                                    oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sFullHash, sPrefix, oList));
+                                    oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sPrefix, sFullHash, oList));
                                 }
                             }
                         }
@@ -453,7 +453,7 @@ namespace Safebrowsing {
 
                                 // The list is filtered in SQL by list_id, so every row belongs to
                                 // the given list and no GetListById check is needed.
-                                oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sFullHash, sPrefix, list));
+                                oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sPrefix, sFullHash, list));
                             }
                         }
                     }
