@@ -144,14 +144,15 @@ namespace Safebrowsing
 
             try
             {
-                string host = uri.DnsSafeHost;
+                // Answers are cached for this URL in this list alone.
+                string cacheKey = uri.AbsoluteUri + " " + list.ListId;
                 List<int> hostKeys = Utils.GetHostKeys(uri);
 
                 foreach (int hostKey in hostKeys)
                 {
-                    // The cache maps host and host key to a list id. -1 means "known not listed",
-                    // so the lookup goes on to the next host key.
-                    int? cachedListId = m_Cache.GetItem(host, hostKey);
+                    // The cache maps the lookup and host key to a list id. -1 means "known not
+                    // listed", so the lookup goes on to the next host key.
+                    int? cachedListId = m_Cache.GetItem(cacheKey, hostKey);
                     if (cachedListId != null && cachedListId.Value == -1)
                         continue;
                     if (cachedListId != null && cachedListId.Value == list.ListId)
@@ -161,14 +162,14 @@ namespace Safebrowsing
 
                     if (entries == null || entries.Count == 0)
                     {
-                        m_Cache.AddItem(host, hostKey, -1);
+                        m_Cache.AddItem(cacheKey, hostKey, -1);
                         continue;
                     }
 
                     UrlHashEntry entry = LookupFullHash(uri, entries);
                     // Misses are cached too. The whole cache is cleared whenever any list is
                     // updated.
-                    m_Cache.AddItem(host, hostKey, entry == null ? -1 : list.ListId);
+                    m_Cache.AddItem(cacheKey, hostKey, entry == null ? -1 : list.ListId);
                     if (entry != null) return true;
                 }
 
@@ -193,19 +194,15 @@ namespace Safebrowsing
         {
             if (CheckBackoffMode()) return null;
 
-            // Any earlier error state is cleared before each lookup, so errors from separate calls
-            // do not add up here.
-            if (this.m_ErrorState.ErrorsCount > 0) this.m_ErrorState.Clean();
-            if (this.BackoffMode) this.BackoffMode = false;
-
             try
             {
-                string host = uri.DnsSafeHost;
+                // Answers are cached for this URL in these lists alone.
+                string cacheKey = uri.AbsoluteUri + " " + string.Join(",", lists.Select(item => item.ListId));
                 List<int> hostKeys = Utils.GetHostKeys(uri);
 
                 foreach (int hostKey in hostKeys)
                 {
-                    int? cachedListId = m_Cache.GetItem(host, hostKey);
+                    int? cachedListId = m_Cache.GetItem(cacheKey, hostKey);
                     if (cachedListId != null && cachedListId.Value == -1)
                         continue;
                     if (cachedListId != null)
@@ -222,12 +219,12 @@ namespace Safebrowsing
                     if (entries != null && entries.Count > 0)
                     {
                         UrlHashEntry entry = LookupFullHash(uri, entries);
-                        m_Cache.AddItem(host, hostKey, entry == null ? -1 : entry.List.ListId);
+                        m_Cache.AddItem(cacheKey, hostKey, entry == null ? -1 : entry.List.ListId);
                         if (entry != null) return entry.List;
                     }
                     // After a hit this line is not reached. After a miss -1 is written again,
                     // which is harmless.
-                    m_Cache.AddItem(host, hostKey, -1);
+                    m_Cache.AddItem(cacheKey, hostKey, -1);
                 }
 
             }
@@ -337,7 +334,7 @@ namespace Safebrowsing
         /// <summary>
         /// This returns true while the back-off window has not elapsed. Once BackoffTimeout has
         /// passed since the last error, the count resets. The interval is ErrorIntervals indexed by
-        /// error count and clamped to its last entry.
+        /// the errors counted in back-off and clamped to its last entry.
         /// </summary>
         bool CheckBackoffMode()
         {
@@ -349,11 +346,11 @@ namespace Safebrowsing
                 {
                     m_ErrorState.Clean();
                 }
-                TimeSpan span = m_ErrorState.ErrorsCount > m_BackoffPolicy.ErrorIntervals.Length ?
+                TimeSpan span = m_ErrorState.ErrorsCount >= m_BackoffPolicy.ErrorIntervals.Length ?
                     m_BackoffPolicy.ErrorIntervals[m_BackoffPolicy.ErrorIntervals.Length - 1] :
-                    m_BackoffPolicy.ErrorIntervals[m_ErrorState.ErrorsCount - 1];
+                    m_BackoffPolicy.ErrorIntervals[m_ErrorState.ErrorsCount];
                 return DateTime.Now.Subtract(
-                    m_ErrorState.LastErrorTime) > span;
+                    m_ErrorState.LastErrorTime) < span;
             }
         }
 
@@ -367,13 +364,15 @@ namespace Safebrowsing
                     m_ErrorState.LastErrorTime = DateTime.Now;
                     return;
                 }
-                // Back-off starts only when the count equals ErrorsCountToEnterBackoffMode exactly
-                // and ErrorsTimeout seconds have passed since the last error. Entering back-off
-                // resets the count to 0.
-                if (m_ErrorState.ErrorsCount == m_BackoffPolicy.ErrorsCountToEnterBackoffMode &&
-                    DateTime.Now.Subtract(m_ErrorState.LastErrorTime) > new TimeSpan(0, 0, m_BackoffPolicy.ErrorsTimeout))
+                // Errors count while each comes within ErrorsTimeout seconds of the one before;
+                // back-off starts at ErrorsCountToEnterBackoffMode of them. Entering back-off
+                // resets the count to 0, the index of the first back-off interval.
+                if (DateTime.Now.Subtract(m_ErrorState.LastErrorTime) > new TimeSpan(0, 0, m_BackoffPolicy.ErrorsTimeout))
+                    m_ErrorState.ErrorsCount = 0;
+                m_ErrorState.ErrorsCount++;
+                m_ErrorState.LastErrorTime = DateTime.Now;
+                if (m_ErrorState.ErrorsCount >= m_BackoffPolicy.ErrorsCountToEnterBackoffMode)
                 {
-                    m_ErrorState.LastErrorTime = DateTime.Now;
                     m_ErrorState.ErrorsCount = 0;
                     BackoffMode = true;
                 }

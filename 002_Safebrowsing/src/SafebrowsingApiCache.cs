@@ -5,7 +5,8 @@ using Safebrowsing.Commons.Collections;
 namespace Safebrowsing
 {
 	/// <summary>
-	/// Thread-safe bounded cache of lookup results keyed by host and host key; every access takes
+	/// Thread-safe bounded cache of lookup results keyed by lookup (the URL and the lists asked)
+	/// and host key; every access takes
 	/// m_SyncRoot because the underlying Cache is shared across callers.
 	/// </summary>
 	internal class SafebrowsingApiCache
@@ -34,12 +35,13 @@ namespace Safebrowsing
 			#region IComparable<CacheKey> Members
 
 			/// <summary>
-			/// Ordering uses only the host key, while equality also compares the host, so two keys
-			/// can compare as 0 yet be unequal.
+			/// Orders by host key, then by the lookup text, so two keys compare as 0 only when they
+			/// are equal.
 			/// </summary>
 			public int CompareTo(CacheKey other)
 			{
-				return HostKey.CompareTo(other.HostKey);
+				int result = HostKey.CompareTo(other.HostKey);
+				return result != 0 ? result : String.CompareOrdinal(Host, other.Host);
 			}
 
 			#endregion
