@@ -26,6 +26,7 @@ namespace Sollenix.Commons.Windows
             {
                 process.WaitForExit();
                 Logger.Info("sc {0} exited with code {1}", arguments, process.ExitCode);
+                Logger.Flush();
             }
         }
     }
