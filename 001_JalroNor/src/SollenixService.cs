@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
-using Safebrowsing;
 using System.Threading;
+using Safebrowsing;
 using Sollenix.Commons.Lang;
 using Sollenix.Service;
 
