@@ -70,7 +70,7 @@ namespace Security.Tests
             WaitUntil(() => { lock (m_Updated) return lists.All(m_Updated.Contains); });
         }
 
-        private static void WaitUntil(Func<bool> condition)
+        internal static void WaitUntil(Func<bool> condition)
         {
             DateTime end = DateTime.Now.AddSeconds(30);
             while (!condition())

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -76,16 +75,6 @@ namespace Security.Tests
             }
         }
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (!condition())
-            {
-                Assert.True(DateTime.Now < end, "timed out");
-                Thread.Sleep(100);
-            }
-        }
-
         private static bool IsRunning(int pid)
         {
             return File.Exists("/proc/" + pid + "/cmdline");
@@ -118,21 +107,21 @@ namespace Security.Tests
         public void UnderMonoServiceDebugKeepsVerboseLoggingAndSigtermStops()
         {
             Run("mono-service", string.Format("-d:{0} -l:{1} JalroNor.exe /debug", m_Folder, LockFile));
-            WaitUntil(() => Log.Contains("Safebrowsing API started."));
+            SafebrowsingApiTests.WaitUntil(() => Log.Contains("Safebrowsing API started."));
             Assert.Contains("Arguments for service: {/debug}", Log);
             int pid = int.Parse(File.ReadAllText(LockFile));
 
             Run("kill", "-TERM " + pid);
-            WaitUntil(() => !IsRunning(pid));
+            SafebrowsingApiTests.WaitUntil(() => !IsRunning(pid));
             Assert.Contains("Service is stopping.", Log);
             Assert.Contains("Safebrowsing API stopped.", Log);
 
             File.Delete(Path.Combine(m_Folder, "Logs", "Sollenix.log"));
             Run("mono-service", string.Format("-d:{0} -l:{1} JalroNor.exe", m_Folder, LockFile));
-            WaitUntil(() => Log.Contains("Starting service") && File.Exists(LockFile));
+            SafebrowsingApiTests.WaitUntil(() => Log.Contains("Starting service") && File.Exists(LockFile));
             pid = int.Parse(File.ReadAllText(LockFile));
             Run("kill", "-TERM " + pid);
-            WaitUntil(() => !IsRunning(pid));
+            SafebrowsingApiTests.WaitUntil(() => !IsRunning(pid));
             Assert.DoesNotContain("Service is stopping.", Log);
             Assert.DoesNotContain("Safebrowsing API started.", Log);
         }
@@ -145,7 +134,7 @@ namespace Security.Tests
             Run(Path.Combine(StubServer.ROOT, "stubs", "sc"), string.Format("create \"Sollenix service\" binPath= {0}/JalroNor.exe", m_Folder), path);
 
             Run("mono", "JalroNor.exe /runService /debug /other", path);
-            WaitUntil(() => File.Exists(lockFile) && Log.Contains("Safebrowsing API started."));
+            SafebrowsingApiTests.WaitUntil(() => File.Exists(lockFile) && Log.Contains("Safebrowsing API started."));
             int pid = int.Parse(File.ReadAllText(lockFile));
             Assert.EndsWith("JalroNor.exe\0/debug\0", File.ReadAllText("/proc/" + pid + "/cmdline"));
             Assert.Contains("Arguments for service: {/debug}", Log);

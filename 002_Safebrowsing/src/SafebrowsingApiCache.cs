@@ -6,8 +6,8 @@ namespace Safebrowsing
 {
 	/// <summary>
 	/// Thread-safe bounded cache of lookup results keyed by lookup (the URL and the lists asked)
-	/// and host key; every access takes
-	/// m_SyncRoot because the underlying Cache is shared across callers.
+	/// and host key; every access takes m_SyncRoot because the underlying Cache is shared across
+	/// callers.
 	/// </summary>
 	internal class SafebrowsingApiCache
 	{
