@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Safebrowsing;
 using Xunit;
@@ -243,6 +246,48 @@ namespace Security.Tests
             Thread.Sleep(3100);
             Assert.True(api.LookupUrl(listed, PHISHING));
             Assert.False(api.BackoffMode);
+        }
+
+        [Fact]
+        public void ASuccessfulUpdateAfterAnErrorFollowsTheServersDelayAgain()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string baseAddress = "http://127.0.0.1:" + ((IPEndPoint) probe.LocalEndpoint).Port + "/safebrowsing/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(baseAddress);
+            listener.Start();
+            m_Disposables.Add(listener);
+            int requests = 0;
+            new Thread(() =>
+            {
+                byte[] reply = Encoding.ASCII.GetBytes("n:1800\n");
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); }
+                    catch (Exception) { return; }
+                    new StreamReader(context.Request.InputStream).ReadToEnd();
+                    if (Interlocked.Increment(ref requests) == 1) context.Response.StatusCode = 503;
+                    else context.Response.OutputStream.Write(reply, 0, reply.Length);
+                    context.Response.Close();
+                }
+            }) {IsBackground = true}.Start();
+            SafebrowsingApiServicePoint.DefaultBaseAddress = baseAddress;
+            var policy = new MaintenancePolicy
+            {
+                FirstRequestDelay = TimeSpan.Zero,
+                ErrorIntervals = new[] {TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)}
+            };
+            var api = new SafebrowsingApi(m_Database, "key", "1.0", BOTH, policy, null, null);
+            m_Disposables.Add(api);
+
+            api.Start();
+            WaitUntil(() => requests >= 2);
+            Thread.Sleep(3500);
+
+            Assert.Equal(2, requests);
         }
     }
 }

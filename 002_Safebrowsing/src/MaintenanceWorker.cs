@@ -89,6 +89,7 @@ namespace Safebrowsing
             while (m_IsStarted)
             {
                 int minDelay = 0;
+                int errorsCount = m_ErrorState.ErrorsCount;
                 if (Lists.Count > 0)
                 {
                     try
@@ -152,9 +153,15 @@ namespace Safebrowsing
                         m_ErrorState.LastError = Utils.GetSourceException(ex) as WebException;
                     }
                 }
+                // A pass in which no request failed ends the run of consecutive errors.
+                if (m_ErrorState.ErrorsCount == errorsCount)
+                {
+                    m_ErrorState.Clean();
+                    m_ErrorState.LastError = null;
+                }
                 // The server's MinDelay in seconds is used only when it is nonzero and no
-                // WebException is pending. Otherwise GetWaitPeriod chooses the period. For
-                // example, MinDelay 1800 waits 30 minutes.
+                // WebException is pending from this pass. Otherwise GetWaitPeriod chooses the
+                // period. For example, MinDelay 1800 waits 30 minutes.
                 m_StopEvent.WaitOne(minDelay == 0 || m_ErrorState.LastError != null
                     ? GetWaitPeriod()
                     : new TimeSpan(0, 0, minDelay), false);
