@@ -47,10 +47,11 @@ namespace Security.Tests
             return server;
         }
 
-        private SafebrowsingApi CreateApi(IEnumerable<SafebrowsingList> lists, BackoffPolicy backoffPolicy = null)
+        private SafebrowsingApi CreateApi(IEnumerable<SafebrowsingList> lists, BackoffPolicy backoffPolicy = null,
+            MaintenancePolicy maintenancePolicy = null)
         {
             var api = new SafebrowsingApi(m_Database, "key", "1.0", lists,
-                new MaintenancePolicy {FirstRequestDelay = TimeSpan.Zero}, backoffPolicy, null);
+                maintenancePolicy ?? new MaintenancePolicy {FirstRequestDelay = TimeSpan.Zero}, backoffPolicy, null);
             m_Disposables.Add(api);
             api.SafebrowsingListUpdated += (sender, e) => { lock (m_Updated) m_Updated.Add(e.List); };
             return api;
@@ -280,8 +281,7 @@ namespace Security.Tests
                 FirstRequestDelay = TimeSpan.Zero,
                 ErrorIntervals = new[] {TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)}
             };
-            var api = new SafebrowsingApi(m_Database, "key", "1.0", BOTH, policy, null, null);
-            m_Disposables.Add(api);
+            SafebrowsingApi api = CreateApi(BOTH, maintenancePolicy: policy);
 
             api.Start();
             WaitUntil(() => requests >= 2);
