@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -124,6 +125,26 @@ namespace Security.Tests
             SafebrowsingApiTests.WaitUntil(() => !IsRunning(pid));
             Assert.DoesNotContain("Service is stopping.", Log);
             Assert.DoesNotContain("Safebrowsing API started.", Log);
+        }
+
+        [Fact]
+        public void AStopWhileTheEngineStartsStillEndsTheService()
+        {
+            for (int attempt = 0; attempt < 3; attempt++)
+            {
+                File.Delete(Path.Combine(m_Folder, "safebrowsing.db"));
+                Run("mono-service", string.Format("-d:{0} -l:{1} JalroNor.exe /debug", m_Folder, LockFile));
+                Assert.True(SpinWait.SpinUntil(() => Log.Contains("Arguments for service: {/debug}"), 30000));
+                int pid = int.Parse(File.ReadAllText(LockFile));
+                // SIGTERM is sent until the host's handler, set up once OnStart returns, takes it.
+                DateTime end = DateTime.Now.AddSeconds(10);
+                while (IsRunning(pid) && DateTime.Now < end)
+                    Start("kill", "-TERM " + pid).WaitForExit();
+                bool stopped = !IsRunning(pid);
+                if (!stopped) Run("kill", "-KILL " + pid);
+                Assert.True(stopped, "the service kept running after SIGTERM");
+                File.Delete(Path.Combine(m_Folder, "Logs", "Sollenix.log"));
+            }
         }
 
         [Fact]

@@ -85,11 +85,11 @@ namespace JalroNor
             }
 
             // Empty loop just waits; any input other than exactly "close" is ignored. End of input
-            // makes ReadLine return null, which never equals "close".
+            // makes ReadLine return null, which counts as "close".
             do
             {
 
-            } while (Console.ReadLine() != "close");
+            } while ((Console.ReadLine() ?? "close") != "close");
 
             try
             {

@@ -53,13 +53,15 @@ namespace JalroNor
             {
                 Logger.Info("Service is stopping.");
                 ServiceLocator.Instance.Stop();
-                // Set only after Stop returns; if Stop throws, the event is never set and the
-                // worker thread keeps waiting.
-                m_ServiceStopEvent.Set();
             }
             catch (Exception ex)
             {
                 Logger.Warn("Error on service stop: {0}.", StringUtils.FormatException(ex));
+            }
+            finally
+            {
+                // Set even when Stop throws, so the worker thread never keeps waiting.
+                m_ServiceStopEvent.Set();
             }
         }
 
@@ -146,6 +148,7 @@ namespace JalroNor
         {
             this.components = new Container();
             this.ServiceName = "Sollenix service";
+            this.CanShutdown = true;
         }
     }
 }
