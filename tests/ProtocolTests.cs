@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Safebrowsing;
 using Xunit;
 
@@ -170,6 +171,19 @@ namespace Security.Tests
             Assert.Equal(new[] {"x.example.com/a.html", "x.example.com/", "example.com/a.html", "example.com/"}
                 .Select(Utils.ComputeSha256Hash), hashed);
             Assert.Equal(Utils.ByteToHex(Sha256("example.com/")), Utils.ComputeSha256Hash("example.com/"));
+        }
+
+        [Fact]
+        public void HashedExpressionsComeOutTheSameOnSeveralThreads()
+        {
+            Uri[] uris = Enumerable.Range(0, 2000).Select(i => new Uri("http://a.host" + i + ".example.com/x.html")).ToArray();
+            List<string>[] expressions = uris.Select(uri => Utils.GetHashedSuffixPrefixExpressions(uri, 4, 4)).ToArray();
+
+            Task.WaitAll(Enumerable.Range(0, 4).Select(first => Task.Run(() =>
+            {
+                for (int i = first; i < uris.Length; i += 4)
+                    Assert.Equal(expressions[i], Utils.GetHashedSuffixPrefixExpressions(uris[i], 4, 4));
+            })).ToArray());
         }
     }
 }

@@ -40,6 +40,8 @@ namespace Safebrowsing
 
         public static void ClearListeners()
         {
+            // The removed listeners are closed, so their files are released.
+            foreach (TraceListener listener in Trace.Listeners) listener.Close();
             Trace.Listeners.Clear();
         }
 

@@ -220,6 +220,8 @@ namespace Safebrowsing
                 // Start is idempotent; a second call while running does nothing.
                 if (m_IsStarted) return;
                 m_IsStarted = true;
+                // A Stop that came while the worker was downloading left the event signalled.
+                m_StopEvent.Reset();
                 // The thread is a background thread, so it does not keep the process alive if Stop
                 // is never called.
                 m_WorkerThread = new Thread(DoWorkLoop) { IsBackground = true };

@@ -33,6 +33,8 @@ namespace Safebrowsing
 			catch (WebException ex)
 			{
 				Logger.Warn("Error thrown while requesting data. Data request is {0}. Exception is {1}.", dataRequest, ex);
+				// Closing keeps the status readable and releases the connection.
+				if (ex.Response != null) ex.Response.Close();
 				throw new SafebrowsingApiException("Error while requesting data", ex, GetErrorCode(ex));
 			}
 			catch (Exception ex)
@@ -55,6 +57,7 @@ namespace Safebrowsing
 			catch (WebException ex)
 			{
 				Logger.Warn("Error thrown while requesting chunks data from redirect url {0}. Exception is {1}.", redirectUrl, ex);
+				if (ex.Response != null) ex.Response.Close();
 				throw new SafebrowsingApiException("Error while requesting data", ex, GetErrorCode(ex));
 			}
 			catch (Exception ex)
@@ -80,6 +83,7 @@ namespace Safebrowsing
 			catch (WebException ex)
 			{
 				Logger.Warn("Error thrown while requesting hashes. Hash request: {0}. Exception: {1}.", hashRequest, ex);
+				if (ex.Response != null) ex.Response.Close();
 				throw new SafebrowsingApiException("Error while requesting hashes", ex, GetErrorCode(ex));
 			}
 			catch (Exception ex)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace Safebrowsing
 {
@@ -20,7 +21,8 @@ namespace Safebrowsing
 
         #region Static Properties
         
-        private static readonly SHA256 SHA256_INSTANCE = SHA256.Create();
+        // One instance per thread: a hash object must not be used by two threads at once.
+        private static readonly ThreadLocal<SHA256> SHA256_INSTANCE = new ThreadLocal<SHA256>(SHA256.Create);
 
         public static Encoding DefaultEncoding
         {
@@ -228,7 +230,7 @@ namespace Safebrowsing
         /// </summary>
         private static int HostKeyToInt(string hostKey)
         {
-            byte[] hash = SHA256_INSTANCE.ComputeHash(DefaultEncoding.GetBytes(hostKey));
+            byte[] hash = SHA256_INSTANCE.Value.ComputeHash(DefaultEncoding.GetBytes(hostKey));
             return ToInt(hash, 0);
         }
 
@@ -339,7 +341,7 @@ namespace Safebrowsing
 
         public static string ComputeSha256Hash(string str)
         {
-            byte[] hash = SHA256_INSTANCE.ComputeHash(DefaultEncoding.GetBytes(str));
+            byte[] hash = SHA256_INSTANCE.Value.ComputeHash(DefaultEncoding.GetBytes(str));
             return ByteToHex(hash);
         }
 
