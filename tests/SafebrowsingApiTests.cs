@@ -74,13 +74,13 @@ namespace Security.Tests
             WaitUntil(() => { lock (m_Updated) return lists.All(m_Updated.Contains); });
         }
 
-        internal static void WaitUntil(Func<bool> condition)
+        internal static void WaitUntil(Func<bool> condition, int pollMilliseconds = 50)
         {
             DateTime end = DateTime.Now.AddSeconds(30);
             while (!condition())
             {
                 Assert.True(DateTime.Now < end, "timed out");
-                Thread.Sleep(50);
+                Thread.Sleep(pollMilliseconds);
             }
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace Security.Tests
@@ -130,11 +129,13 @@ namespace Security.Tests
         [Fact]
         public void AStopWhileTheEngineStartsStillEndsTheService()
         {
-            for (int attempt = 0; attempt < 3; attempt++)
+            for (int attempt = 0; attempt < 5; attempt++)
             {
                 File.Delete(Path.Combine(m_Folder, "safebrowsing.db"));
+                // A SIGTERM that comes before the host's handler ends the process and leaves its lock file.
+                File.Delete(LockFile);
                 Run("mono-service", string.Format("-d:{0} -l:{1} JalroNor.exe /debug", m_Folder, LockFile));
-                Assert.True(SpinWait.SpinUntil(() => Log.Contains("Arguments for service: {/debug}"), 30000));
+                SafebrowsingApiTests.WaitUntil(() => Log.Contains("Arguments for service: {/debug}"), 1);
                 int pid = int.Parse(File.ReadAllText(LockFile));
                 // SIGTERM is sent until the host's handler, set up once OnStart returns, takes it.
                 DateTime end = DateTime.Now.AddSeconds(10);
