@@ -220,7 +220,8 @@ namespace Safebrowsing
                 // Start is idempotent; a second call while running does nothing.
                 if (m_IsStarted) return;
                 m_IsStarted = true;
-                // A Stop that came while the worker was downloading left the event signalled.
+                // A Stop during a download can leave the event signalled, as the worker then
+                // returns without waiting on it.
                 m_StopEvent.Reset();
                 // The thread is a background thread, so it does not keep the process alive if Stop
                 // is never called.
