@@ -37,16 +37,16 @@ namespace Safebrowsing
                 string line = Utils.ReadLine(stream);
                 while (!string.IsNullOrEmpty(line))
                 {
-                    if (line.StartsWith("a:"))
+                    if (line.StartsWith(Constants.MARK_ADDCHUNK))
                     {
-                        Chunk chunk = ReadChunk(ChunkType.Add, line.Substring("a:".Length), stream);
+                        Chunk chunk = ReadChunk(ChunkType.Add, line.Substring(Constants.MARK_ADDCHUNK.Length), stream);
                         if (chunk != null)
                             AddChunks.Add(chunk);
                     }
                     else
-                        if (line.StartsWith("s:"))
+                        if (line.StartsWith(Constants.MARK_SUBCHUNK))
                         {
-                            Chunk chunk = ReadChunk(ChunkType.Sub, line.Substring("s:".Length), stream);
+                            Chunk chunk = ReadChunk(ChunkType.Sub, line.Substring(Constants.MARK_SUBCHUNK.Length), stream);
                             if (chunk != null)
                                 SubChunks.Add(chunk);
                         }

@@ -150,10 +150,10 @@ namespace Safebrowsing
 
                 foreach (int hostKey in hostKeys)
                 {
-                    // The cache maps the lookup and host key to a list id. -1 means "known not
-                    // listed", so the lookup goes on to the next host key.
+                    // The cache maps the lookup and host key to a list id. EMPTY_LIST_ID means
+                    // "known not listed", so the lookup goes on to the next host key.
                     int? cachedListId = m_Cache.GetItem(cacheKey, hostKey);
-                    if (cachedListId != null && cachedListId.Value == -1)
+                    if (cachedListId != null && cachedListId.Value == SafebrowsingApiCache.EMPTY_LIST_ID)
                         continue;
                     if (cachedListId != null && cachedListId.Value == list.ListId)
                         return true;
@@ -162,14 +162,14 @@ namespace Safebrowsing
 
                     if (entries == null || entries.Count == 0)
                     {
-                        m_Cache.AddItem(cacheKey, hostKey, -1);
+                        m_Cache.AddItem(cacheKey, hostKey, SafebrowsingApiCache.EMPTY_LIST_ID);
                         continue;
                     }
 
                     UrlHashEntry entry = LookupFullHash(uri, entries);
                     // Misses are cached too. The whole cache is cleared whenever any list is
                     // updated.
-                    m_Cache.AddItem(cacheKey, hostKey, entry == null ? -1 : list.ListId);
+                    m_Cache.AddItem(cacheKey, hostKey, entry == null ? SafebrowsingApiCache.EMPTY_LIST_ID : list.ListId);
                     if (entry != null) return true;
                 }
 
@@ -203,7 +203,7 @@ namespace Safebrowsing
                 foreach (int hostKey in hostKeys)
                 {
                     int? cachedListId = m_Cache.GetItem(cacheKey, hostKey);
-                    if (cachedListId != null && cachedListId.Value == -1)
+                    if (cachedListId != null && cachedListId.Value == SafebrowsingApiCache.EMPTY_LIST_ID)
                         continue;
                     if (cachedListId != null)
                     {
@@ -219,12 +219,12 @@ namespace Safebrowsing
                     if (entries != null && entries.Count > 0)
                     {
                         UrlHashEntry entry = LookupFullHash(uri, entries);
-                        m_Cache.AddItem(cacheKey, hostKey, entry == null ? -1 : entry.List.ListId);
+                        m_Cache.AddItem(cacheKey, hostKey, entry == null ? SafebrowsingApiCache.EMPTY_LIST_ID : entry.List.ListId);
                         if (entry != null) return entry.List;
                     }
-                    // After a hit this line is not reached. After a miss -1 is written again,
-                    // which is harmless.
-                    m_Cache.AddItem(cacheKey, hostKey, -1);
+                    // After a hit this line is not reached. After a miss EMPTY_LIST_ID is written
+                    // again, which is harmless.
+                    m_Cache.AddItem(cacheKey, hostKey, SafebrowsingApiCache.EMPTY_LIST_ID);
                 }
 
             }

@@ -25,8 +25,8 @@ namespace Safebrowsing
 		/// </summary>
 		public static SafebrowsingApiServicePoint CreateDefaultServicePoint(string apiKey, string applicationVersion)
 		{
-			return new SafebrowsingApiServicePoint(new Uri($"{DefaultBaseAddress}downloads?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"),
-				new Uri($"{DefaultBaseAddress}gethash?client=api&apikey={apiKey}&appver={applicationVersion}&pver=2.2"));
+			return new SafebrowsingApiServicePoint(new Uri($"{DefaultBaseAddress}downloads?client=api&apikey={apiKey}&appver={applicationVersion}&pver={Constants.API_VERSION}"),
+				new Uri($"{DefaultBaseAddress}gethash?client=api&apikey={apiKey}&appver={applicationVersion}&pver={Constants.API_VERSION}"));
 		}
 
 		#region Object overrides

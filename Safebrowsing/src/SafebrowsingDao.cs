@@ -72,10 +72,10 @@ namespace Safebrowsing {
             m_ConnectionString = string.Format("Data Source={0}", databaseLocation);
 
             // Defaults
-            WriteTimeout = 60000;
+            WriteTimeout = Constants.DB_WRITE_TIMEOUT;
             // Timeouts are in milliseconds. Writers wait up to one minute for the lock, while
             // readers wait 25 ms and then give up.
-            ReadTimeout = 25;
+            ReadTimeout = Constants.DB_READ_TIMEOUT;
 
             // If there is useful data in the database?
             if (File.Exists(databaseLocation)) {
@@ -699,12 +699,11 @@ namespace Safebrowsing {
                     DatabaseStatus oStatus = Status;
                     Logger.Info("Database status is: {0}", oStatus);
 
-                    Logger.Info("Database schema version is {0}. Current schema version is {1}", oStatus.SchemaVersion, "3.1");
+                    Logger.Info("Database schema version is {0}. Current schema version is {1}", oStatus.SchemaVersion, Constants.SCHEMA_VERSION);
 
-                    // "3.1" is the schema version this code expects, and the same literal is
-                    // logged above, so keep both in step. A null script means no update is needed
-                    // and the database is left as it is.
-                    string sUpdateScript = SafebrowsingUpdate.GetUpdateScript(oStatus.SchemaVersion, "3.1");
+                    // Constants.SCHEMA_VERSION is the schema version this code expects. A null script
+                    // means no update is needed and the database is left as it is.
+                    string sUpdateScript = SafebrowsingUpdate.GetUpdateScript(oStatus.SchemaVersion, Constants.SCHEMA_VERSION);
 
                     if (sUpdateScript == null) {
                         return;
