@@ -61,7 +61,7 @@ namespace Safebrowsing
                     }
                     else if (line.StartsWith(Constants.MARK_REDIRECT_URL))
                     {
-                        string uriString = line.Substring((Constants.MARK_REDIRECT_URL).Length);
+                        string uriString = line.Substring(Constants.MARK_REDIRECT_URL.Length);
                         if (current != null)
                         {
                             // The scheme is added here because the u: line carries only host and

@@ -55,7 +55,7 @@ namespace Safebrowsing
 
             // A List passed in is kept by reference, not copied, so later changes by the caller
             // show up in the next request round.
-            this.Lists = lists is List<SafebrowsingList>?(List<SafebrowsingList>)lists : new List<SafebrowsingList>(lists);
+            this.Lists = lists as List<SafebrowsingList> ?? new List<SafebrowsingList>(lists);
 
             this.m_MaintenancePolicy = maintenancePolicy;
             this.m_SafebrowsingDao = safebrowsingDao;

@@ -322,7 +322,7 @@ namespace Safebrowsing
                 // are saved when they differ from the stored value.
                 if (hrEntry.AddChunkNumber == entry.ChunkNumber && hrEntry.List == entry.List && hrEntry.Hashes != null)
                 {
-                    string fullHash = string.Join(string.Empty, hrEntry.Hashes.ToArray());
+                    string fullHash = string.Join(string.Empty, hrEntry.Hashes);
                     if (fullHash != entry.FullHash)
                         m_SafebrowsingDao.SaveHash(entry.List, entry.ChunkNumber, entry.HostKey, entry.Prefix, fullHash);
                     return hrEntry.Hashes;

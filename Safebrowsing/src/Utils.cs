@@ -425,8 +425,7 @@ namespace Safebrowsing
                 int c;
                 while ((c = input.ReadByte()) != -1)
                 {
-                    int b = c;
-                    if (b == LF)
+                    if (c == LF)
                         return ms.ToArray();
 
                     ms.WriteByte((byte)c);
