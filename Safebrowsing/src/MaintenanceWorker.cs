@@ -96,12 +96,12 @@ namespace Safebrowsing
                     {
                         Dictionary<SafebrowsingApiServicePoint, DataRequest> dataRequests = CreateDataRequests();
                         bool needResetDatabase = false;
-                        foreach (var x in dataRequests)
+                        foreach (var dataRequest in dataRequests)
                         {
                             try
                             {
-                                SafebrowsingApiClient sac = new SafebrowsingApiClient(x.Key) { Proxy = this.Proxy };
-                                DataResponse response = sac.RequestData(x.Value);
+                                SafebrowsingApiClient client = new SafebrowsingApiClient(dataRequest.Key) { Proxy = this.Proxy };
+                                DataResponse response = client.RequestData(dataRequest.Value);
                                 if (response.MinDelay > minDelay) minDelay = response.MinDelay;
                                 // A reset response stops the requests to the remaining service
                                 // points. The database is cleared after the loop, and then the
@@ -116,7 +116,7 @@ namespace Safebrowsing
                                     List<RedirectResponse> redirectResponses = new List<RedirectResponse>();
                                     foreach (var redirectUrl in dlResponse.RedirectUrls)
                                     {
-                                        redirectResponses.Add(sac.RequestRedirectData(redirectUrl));
+                                        redirectResponses.Add(client.RequestRedirectData(redirectUrl));
                                     }
                                     // This is checked before each save, so a Stop during a
                                     // download never writes a half-processed response after Stop

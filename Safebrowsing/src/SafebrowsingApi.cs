@@ -310,9 +310,9 @@ namespace Safebrowsing
             }
             var apiServicePoint = entry.List.ApiServicePoint ?? m_DefaultApiServicePoint;
 
-            SafebrowsingApiClient sbacl = new SafebrowsingApiClient(apiServicePoint);
+            SafebrowsingApiClient client = new SafebrowsingApiClient(apiServicePoint);
 
-            HashResponse response = sbacl.RequestHash(new HashRequest(prefix));
+            HashResponse response = client.RequestHash(new HashRequest(prefix));
 
             if (response == null || response.HashResponseEntries == null || response.HashResponseEntries.Count == 0)
                 return null;

@@ -13,12 +13,12 @@ namespace Safebrowsing
 	{
 		private struct CacheKey : IComparable<CacheKey>
 		{
-			private readonly string m_Host;
+			private readonly string m_Lookup;
 			private readonly int m_HostKey;
 
-			public CacheKey(string host, int hostKey)
+			public CacheKey(string lookup, int hostKey)
 			{
-				m_Host = host;
+				m_Lookup = lookup;
 				m_HostKey = hostKey;
 			}
 
@@ -27,9 +27,9 @@ namespace Safebrowsing
 				get { return m_HostKey;}
 			}
 
-			private string Host
+			private string Lookup
 			{
-				get { return m_Host; }
+				get { return m_Lookup; }
 			}
 
 			#region IComparable<CacheKey> Members
@@ -41,7 +41,7 @@ namespace Safebrowsing
 			public int CompareTo(CacheKey other)
 			{
 				int result = HostKey.CompareTo(other.HostKey);
-				return result != 0 ? result : String.CompareOrdinal(Host, other.Host);
+				return result != 0 ? result : String.CompareOrdinal(Lookup, other.Lookup);
 			}
 
 			#endregion
@@ -57,15 +57,15 @@ namespace Safebrowsing
 
 			private bool Equals(CacheKey other)
 			{
-				return HostKey == other.HostKey && String.Equals(Host, other.Host);
+				return HostKey == other.HostKey && String.Equals(Lookup, other.Lookup);
 			}
 
 			public override int GetHashCode()
 			{
 				unchecked
 				{
-					// Wraps on overflow inside unchecked; a null host contributes 0.
-					return (HostKey * 397) ^ (Host != null ? Host.GetHashCode() : 0);
+					// Wraps on overflow inside unchecked; a null lookup contributes 0.
+					return (HostKey * 397) ^ (Lookup != null ? Lookup.GetHashCode() : 0);
 				}
 			}
 
@@ -79,19 +79,19 @@ namespace Safebrowsing
 		/// Returns null when the key is absent, so callers cannot tell a miss from a stored null
 		/// value.
 		/// </summary>
-		public int? GetItem(string host, int hostKey)
+		public int? GetItem(string lookup, int hostKey)
 		{
 			lock (m_SyncRoot)
 			{
-				return m_ApiCache.TryGetValue(new CacheKey(host, hostKey));
+				return m_ApiCache.TryGetValue(new CacheKey(lookup, hostKey));
 			}
 		}
 
-		public void AddItem(string host, int hostKey, int listId)
+		public void AddItem(string lookup, int hostKey, int listId)
 		{
 			lock (m_SyncRoot)
 			{
-				m_ApiCache.Add(new CacheKey(host, hostKey), listId);
+				m_ApiCache.Add(new CacheKey(lookup, hostKey), listId);
 			}
 		}
 

@@ -51,8 +51,8 @@ namespace Safebrowsing
 		{
 			try
 			{
-			    var dataRequest = Post(redirectUrl, String.Empty);
-			    return dataRequest != null ? new RedirectResponse(dataRequest) : null;
+			    var response = Post(redirectUrl, String.Empty);
+			    return response != null ? new RedirectResponse(response) : null;
 			}
 			catch (WebException ex)
 			{
@@ -73,12 +73,12 @@ namespace Safebrowsing
 			{
 				// The hash request is sent as raw bytes, unlike data requests which are encoded
 				// text.
-				var request = Post(m_ApiServicePoint.HashRequestUri, hashRequest.ToBytes());
+				var response = Post(m_ApiServicePoint.HashRequestUri, hashRequest.ToBytes());
 				// Only a null body is treated as no answer here; an empty body is still passed to
 				// HashResponse.
-				if (request == null)
+				if (response == null)
 					return null;
-				return new HashResponse(request);
+				return new HashResponse(response);
 			}
 			catch (WebException ex)
 			{

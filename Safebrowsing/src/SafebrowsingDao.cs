@@ -376,7 +376,7 @@ namespace Safebrowsing {
                         // Looking for chunk data with specified hash prefixes and host key
                         using (SQLiteDataReader oReader = oCommand.ExecuteReader()) {
                             while (oReader.Read()) {
-                                int iHashEntryId = oReader.GetInt32(0);
+                                int iChunkNumber = oReader.GetInt32(0);
                                 // A stored entry may lack a full hash, a prefix, or both, so NULL
                                 // columns become null strings rather than throwing from GetString.
                                 string sFullHash = oReader.IsDBNull(1) ? null : oReader.GetString(1);
@@ -388,7 +388,7 @@ namespace Safebrowsing {
                                 // is unknown to SafebrowsingList, or whose list is not among the
                                 // requested ones, are dropped here.
                                 if (oList != null && lists.Contains(oList)) {
-                                    oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sPrefix, sFullHash, oList));
+                                    oHashEntries.Add(new UrlHashEntry(iChunkNumber, hostKey, sPrefix, sFullHash, oList));
                                 }
                             }
                         }
@@ -447,13 +447,13 @@ namespace Safebrowsing {
                         // Looking for chunk data with specified hash prefixes and host key
                         using (SQLiteDataReader oReader = oCommand.ExecuteReader()) {
                             while (oReader.Read()) {
-                                int iHashEntryId = oReader.GetInt32(0);
+                                int iChunkNumber = oReader.GetInt32(0);
                                 string sFullHash = oReader.IsDBNull(1) ? null : oReader.GetString(1);
                                 string sPrefix = oReader.IsDBNull(2) ? null : oReader.GetString(2);
 
                                 // The list is filtered in SQL by list_id, so every row belongs to
                                 // the given list and no GetListById check is needed.
-                                oHashEntries.Add(new UrlHashEntry(iHashEntryId, hostKey, sPrefix, sFullHash, list));
+                                oHashEntries.Add(new UrlHashEntry(iChunkNumber, hostKey, sPrefix, sFullHash, list));
                             }
                         }
                     }

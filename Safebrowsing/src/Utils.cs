@@ -45,10 +45,10 @@ namespace Safebrowsing
         public static string Join(char delimiter, IEnumerable<int> array)
         {
             StringBuilder sb = new StringBuilder();
-            foreach (int str in array)
+            foreach (int value in array)
             {
                 sb.Append(delimiter);
-                sb.Append(str);
+                sb.Append(value);
             }
             if (sb.Length == 0)
             {
@@ -120,19 +120,19 @@ namespace Safebrowsing
         /// accepted. Parts that fail to parse become -1 and are skipped. Duplicates are dropped,
         /// and values keep the order they first appear in without sorting.
         /// </summary>
-        public static List<int> SplitRangeList(string array)
+        public static List<int> SplitRangeList(string rangeList)
         {
             List<int> values = new List<int>();
-            string[] strs = array.Split(new char[] { ',' });
-            foreach (string str in strs)
+            string[] ranges = rangeList.Split(new char[] { ',' });
+            foreach (string range in ranges)
             {
-                if (str.Contains("-"))
+                if (range.Contains("-"))
                 {
-                    string[] strs2 = str.Split(new char[] { '-' });
-                    if (strs2.Length == 2)
+                    string[] bounds = range.Split(new char[] { '-' });
+                    if (bounds.Length == 2)
                     {
-                        int x = ToInt(strs2[0]);
-                        int y = ToInt(strs2[1]);
+                        int x = ToInt(bounds[0]);
+                        int y = ToInt(bounds[1]);
                         if (x >= 0 && y >= 0)
                         {
                             for (int i = Math.Min(x, y); i <= Math.Max(x, y); i++)
@@ -147,7 +147,7 @@ namespace Safebrowsing
                 }
                 else
                 {
-                    int val = ToInt(str);
+                    int val = ToInt(range);
                     if (val >= 0 && !values.Contains(val))
                     {
                         values.Add(val);
