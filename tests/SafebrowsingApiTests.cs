@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Safebrowsing;
+using Safebrowsing.Properties;
 using Xunit;
 
 namespace Security.Tests
@@ -77,18 +79,51 @@ namespace Security.Tests
         internal static void WaitUntil(Func<bool> condition, int pollMilliseconds = 50)
         {
             DateTime end = DateTime.Now.AddSeconds(30);
-            while (!condition())
+            while (!Holds(condition))
             {
                 Assert.True(DateTime.Now < end, "timed out");
                 Thread.Sleep(pollMilliseconds);
             }
         }
 
+        /// <summary>
+        /// A database read that fails while the running API recreates the file means "not yet".
+        /// </summary>
+        private static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (SQLiteException)
+            {
+                return false;
+            }
+        }
+
         private List<int> AddChunks(SafebrowsingList list)
         {
-            using (var dao = new SafebrowsingDao(m_Database))
+            return StoredChunks(Resources.Sql_SelectAddChunksNumbers, list);
+        }
+
+        /// <summary>
+        /// Reads chunk numbers through a read-only connection of its own, which can neither create
+        /// nor delete nor reset the database that the running API keeps.
+        /// </summary>
+        private List<int> StoredChunks(string selectChunksNumbers, SafebrowsingList list)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + m_Database + ";Read Only=True;FailIfMissing=True"))
+            using (SQLiteCommand command = connection.CreateCommand())
             {
-                return dao.GetAddChunksNumbers(list);
+                connection.Open();
+                command.CommandText = selectChunksNumbers;
+                command.Parameters.Add(new SQLiteParameter("list_id", list.ListId));
+                var chunkNumbers = new List<int>();
+                using (SQLiteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read()) chunkNumbers.Add(reader.GetInt32(0));
+                }
+                return chunkNumbers;
             }
         }
 
@@ -104,12 +139,9 @@ namespace Security.Tests
             SafebrowsingApi api = StartApi(BOTH);
 
             Assert.True(api.IsStarted);
-            using (var dao = new SafebrowsingDao(m_Database))
-            {
-                Assert.Equal(new[] {1, 2}, dao.GetAddChunksNumbers(PHISHING));
-                Assert.Equal(new[] {3}, dao.GetSubChunksNumbers(PHISHING));
-                Assert.Equal(new[] {1, 2}, dao.GetAddChunksNumbers(MALWARE));
-            }
+            Assert.Equal(new[] {1, 2}, AddChunks(PHISHING));
+            Assert.Equal(new[] {3}, StoredChunks(Resources.Sql_SelectSubChunksNumbers, PHISHING));
+            Assert.Equal(new[] {1, 2}, AddChunks(MALWARE));
         }
 
         [Fact]
